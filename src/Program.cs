@@ -219,7 +219,13 @@ namespace GalnoVo.Kopru
 
         // ---- imza --------------------------------------------------------------
 
-        static T Arayuzde<T>(Func<T> f) { return (T)ui.Invoke(f); }
+        static T Arayuzde<T>(Func<T> f)
+        {
+            // Mono's Control.Invoke wraps what the delegate throws in a TargetInvocationException,
+            // where the .NET Framework rethrows it as it is; the callers answer KopruHatasi by its Kod.
+            try { return (T)ui.Invoke(f); }
+            catch (System.Reflection.TargetInvocationException e) when (e.InnerException is KopruHatasi) { throw e.InnerException; }
+        }
 
         static Dictionary<string, object> Imzala(string koken, byte[] pdf, string belge)
         {
