@@ -121,7 +121,6 @@ namespace GalnoVo.Kopru.Testler
     public sealed class Sertifikalar : IDisposable
     {
         public readonly string Dizin = Path.Combine(Path.GetTempPath(), "sertifika-" + Guid.NewGuid().ToString("N"));
-        public string Ca => Path.Combine(Dizin, "ca.crt");
         int sayac;
 
         public Sertifikalar()
