@@ -92,18 +92,22 @@ namespace GalnoVo.Kopru
                 "/ByteRange [0 0000000000 0000000000 0000000000] /Contents <" + new string('0', YER) +
                 "> /M (D:" + zaman + saat + ") /Name " + PdfMetin(ad) + " /Reason " + PdfMetin(neden) + " >>";
             degistirilen[widgetNo] = "<< /Type /Annot /Subtype /Widget /FT /Sig /Rect [0 0 0 0] " +
-                "/F 132 /T (GalnoVoImza" + sigNo + ") /V " + sigNo + " 0 R /P " + sayfa + " 0 R >>";
+                "/F 132 /T (GalnoVoImza" + sigNo + ") /V " + sigNo + " 0 R /P " + sayfa + " " + Kusak(k, sayfa) + " R >>";
 
             var sb = new StringBuilder();
             // Ensures the first appended object starts on its own line.
             if (!k.EndsWith("\n")) sb.Append('\n');
             var kaydirmalar = new System.Collections.Generic.Dictionary<int, long>();
+            var kusaklar = new System.Collections.Generic.Dictionary<int, int>();
             foreach (var nesne in degistirilen) // artan sırayla → tabloda yan yana parçalar.
             {
                 // Offsets are taken before each object is appended, counted from the start of the
                 // whole file.
                 kaydirmalar[nesne.Key] = pdf.Length + L.GetByteCount(sb.ToString());
-                sb.Append(nesne.Key).Append(" 0 obj\n").Append(nesne.Value).Append("\nendobj\n");
+                // A rewritten object keeps its generation, since the references to it name that
+                // generation; new objects get 0.
+                kusaklar[nesne.Key] = nesne.Key < boyut ? Kusak(k, nesne.Key) : 0;
+                sb.Append(nesne.Key).Append(' ').Append(kusaklar[nesne.Key]).Append(" obj\n").Append(nesne.Value).Append("\nendobj\n");
             }
             long xrefBas = pdf.Length + L.GetByteCount(sb.ToString());
             sb.Append("xref\n");
@@ -116,7 +120,7 @@ namespace GalnoVo.Kopru
                 while (b + 1 < kimlikler.Count && kimlikler[b + 1] == kimlikler[b] + 1) b++;
                 sb.Append(kimlikler[a]).Append(' ').Append(b - a + 1).Append('\n');
                 for (int x = a; x <= b; x++)
-                    sb.Append(kaydirmalar[kimlikler[x]].ToString("0000000000")).Append(" 00000 n\r\n");
+                    sb.Append(kaydirmalar[kimlikler[x]].ToString("0000000000")).Append(' ').Append(kusaklar[kimlikler[x]].ToString("00000")).Append(" n\r\n");
                 a = b + 1;
             }
             sb.Append("trailer\n<< /Size ").Append(yeniBoyut).Append(" /Root ").Append(root).Append(' ')
@@ -209,6 +213,13 @@ namespace GalnoVo.Kopru
             int basi = eslesme[eslesme.Count - 1].Index + eslesme[eslesme.Count - 1].Length;
             int son = s.IndexOf("endobj", basi, StringComparison.Ordinal);
             return s.Substring(basi, son - basi);
+        }
+
+        // Bir nesnenin son tanımındaki kuşak (generation) numarası; dosyada yoksa 0.
+        private static int Kusak(string s, int no)
+        {
+            var eslesme = Regex.Matches(s, @"(?<![0-9])" + no + @"\s+(\d+)\s+obj\b");
+            return eslesme.Count == 0 ? 0 : int.Parse(eslesme[eslesme.Count - 1].Groups[1].Value);
         }
 
         // Bir nesnenin sözlüğü: "obj"den sonraki ilk << ... >> (iç içe sözlükleri de sayar).

@@ -64,6 +64,22 @@ namespace GalnoVo.Kopru.Testler
             Assert.Equal(nesneler, string.Join(" ", yazilan));
         }
 
+        /// <summary>A catalog of generation 1 and a page of generation 2 keep their generations, as the trailer, /Kids and the widget's /P name them.</summary>
+        [Fact]
+        public void PdfImzaNesneKusaginiKorur()
+        {
+            string p = L.GetString(Pdf.Yap()).Replace("\n1 0 obj", "\n1 1 obj").Replace("\n3 0 obj", "\n3 2 obj")
+                .Replace("/Root 1 0 R", "/Root 1 1 R").Replace("[3 0 R]", "[3 2 R]");
+            int i = 0;
+            p = Regex.Replace(p, " 00000 n\r\n", m => " " + new[] { "00001", "00000", "00002" }[i++] + " n\r\n");
+            string ek = L.GetString(Imzala(L.GetBytes(p))).Substring(p.Length);
+            Assert.Contains("1 1 obj\n<< /Type /Catalog /Pages 2 0 R  /AcroForm", ek);
+            Assert.Contains("3 2 obj\n<< /Type /Page ", ek);
+            Assert.Contains(" /P 3 2 R >>", ek);
+            Assert.Contains("/Root 1 1 R /Prev", ek);
+            Assert.Matches(@"xref\n1 1\n\d{10} 00001 n\r\n3 3\n\d{10} 00002 n\r\n\d{10} 00000 n\r\n\d{10} 00000 n\r\ntrailer", ek);
+        }
+
         [Fact]
         public void DerUzunluklari()
         {
