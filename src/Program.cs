@@ -139,6 +139,11 @@ namespace GalnoVo.Kopru
                     if (k != null) k.DeleteValue(RUN_AD, false);
             }
             catch { }
+            // The message comes before the delayed delete, so the two seconds start only when the
+            // program is about to exit and its files are no longer in use.
+            if (!sessiz)
+                MessageBox.Show("GalnoVo İmza Köprüsü kaldırıldı.", "GalnoVo İmza Köprüsü",
+                    MessageBoxButtons.OK, MessageBoxIcon.Information);
             try
             {
                 // ikili kapalıyken klasörü sil (kendi dosyamız kilitli; birkaç saniye sonra)
@@ -147,9 +152,6 @@ namespace GalnoVo.Kopru
                 { WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true });
             }
             catch { }
-            if (!sessiz)
-                MessageBox.Show("GalnoVo İmza Köprüsü kaldırıldı.", "GalnoVo İmza Köprüsü",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         // ---- günlük ------------------------------------------------------------

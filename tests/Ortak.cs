@@ -73,6 +73,14 @@ namespace GalnoVo.Kopru.Testler
             throw new TimeoutException("köprü " + kapi + " kapısında yanıt vermedi");
         }
 
+        /// <summary>Waits for a visible window whose name matches and gives its id.</summary>
+        public static string Pencere(string ad)
+        {
+            string w = Sertifikalar.Calistir("timeout", "30 xdotool search --sync --onlyvisible --name \"" + ad + "\"").Split('\n')[0];
+            Thread.Sleep(500);
+            return w;
+        }
+
         public class Yanit
         {
             public int Durum; public string Basliklar; public string Govde;

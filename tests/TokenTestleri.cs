@@ -61,13 +61,6 @@ namespace GalnoVo.Kopru.Testler
             Assert.Equal("pin", y.Json["kod"]);
         }
 
-        static string Pencere(string ad)
-        {
-            string w = Sertifikalar.Calistir("timeout", "30 xdotool search --sync --onlyvisible --name \"" + ad + "\"").Split('\n')[0];
-            Thread.Sleep(500);
-            return w;
-        }
-
         /// <summary>The approval dialog lists the token; "İmzala" opens the PIN dialog; the PIN signs.</summary>
         [Fact]
         public async Task OnayVePinPencereleriyleImzalar()
@@ -76,8 +69,8 @@ namespace GalnoVo.Kopru.Testler
             {
                 var istek = Task.Run(() => k.Imzala(Pdf.Yap()));
                 // Button and text box places as Pencereler lays them out.
-                Sertifikalar.Calistir("xdotool", "mousemove --window " + Pencere("^GalnoVo") + " 528 395 click 1");
-                string w = Pencere("^E-imza PIN$");
+                Sertifikalar.Calistir("xdotool", "mousemove --window " + Kopru.Pencere("^GalnoVo") + " 528 395 click 1");
+                string w = Kopru.Pencere("^E-imza PIN$");
                 Sertifikalar.Calistir("xdotool", "mousemove --window " + w + " 100 84 click 1 type --delay 50 1234");
                 Sertifikalar.Calistir("xdotool", "mousemove --window " + w + " 349 197 click 1");
                 var y = await istek;
