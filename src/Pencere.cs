@@ -117,8 +117,13 @@ namespace GalnoVo.Kopru
             f.AcceptButton = imz; f.CancelButton = iptal;
             f.Load += delegate { doldur(); };
             // OK with nothing selected is treated as a cancel and returns null.
-            if (f.ShowDialog() != DialogResult.OK || l.SelectedItems.Count == 0) return null;
-            return (Aday)l.SelectedItems[0].Tag;
+            try
+            {
+                if (f.ShowDialog() != DialogResult.OK || l.SelectedItems.Count == 0) return null;
+                return (Aday)l.SelectedItems[0].Tag;
+            }
+            // ShowDialog does not dispose the form; the bold font is the dialog's own too.
+            finally { f.Dispose(); imz.Font.Dispose(); }
         }
 
         /// <summary>
@@ -149,6 +154,7 @@ namespace GalnoVo.Kopru
             // Null means cancelled. The text box is cleared once the value has been read.
             string s = f.ShowDialog() == DialogResult.OK ? t.Text : null;
             t.Text = "";
+            f.Dispose();
             return s;
         }
 
