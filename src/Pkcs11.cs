@@ -132,16 +132,21 @@ namespace GalnoVo.Kopru
             Yol = yol;
             m = LoadLibrary(yol);
             if (m == IntPtr.Zero) throw new KopruHatasi("Sürücü yüklenemedi: " + yol);
-            cInit = Al<F_Ptr>("C_Initialize"); cFinal = Al<F_Ptr>("C_Finalize");
-            cSlots = Al<F_SlotList>("C_GetSlotList"); cTokenInfo = Al<F_TokenInfo>("C_GetTokenInfo");
-            cOpen = Al<F_Open>("C_OpenSession"); cClose = Al<F_U>("C_CloseSession");
-            cLogin = Al<F_Login>("C_Login"); cLogout = Al<F_U>("C_Logout");
-            cFindInit = Al<F_FindInit>("C_FindObjectsInit"); cFind = Al<F_Find>("C_FindObjects");
-            cFindFinal = Al<F_U>("C_FindObjectsFinal"); cAttr = Al<F_Attr>("C_GetAttributeValue");
-            cSignInit = Al<F_SignInit>("C_SignInit"); cSign = Al<F_Sign>("C_Sign");
-            uint r = cInit(IntPtr.Zero);
-            if (r != CKR_OK && r != CKR_ALREADY_INIT)
-                throw new KopruHatasi("Sürücü başlatılamadı (0x" + r.ToString("X") + ")");
+            try
+            {
+                cInit = Al<F_Ptr>("C_Initialize"); cFinal = Al<F_Ptr>("C_Finalize");
+                cSlots = Al<F_SlotList>("C_GetSlotList"); cTokenInfo = Al<F_TokenInfo>("C_GetTokenInfo");
+                cOpen = Al<F_Open>("C_OpenSession"); cClose = Al<F_U>("C_CloseSession");
+                cLogin = Al<F_Login>("C_Login"); cLogout = Al<F_U>("C_Logout");
+                cFindInit = Al<F_FindInit>("C_FindObjectsInit"); cFind = Al<F_Find>("C_FindObjects");
+                cFindFinal = Al<F_U>("C_FindObjectsFinal"); cAttr = Al<F_Attr>("C_GetAttributeValue");
+                cSignInit = Al<F_SignInit>("C_SignInit"); cSign = Al<F_Sign>("C_Sign");
+                uint r = cInit(IntPtr.Zero);
+                if (r != CKR_OK && r != CKR_ALREADY_INIT)
+                    throw new KopruHatasi("Sürücü başlatılamadı (0x" + r.ToString("X") + ")");
+            }
+            // A constructor that throws is never disposed, so the library is freed here.
+            catch { FreeLibrary(m); throw; }
         }
 
         /// <summary>
