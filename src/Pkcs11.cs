@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Drawing;
 
 namespace GalnoVo.Kopru
 {
