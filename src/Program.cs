@@ -42,23 +42,23 @@ namespace GalnoVo.Kopru
         [STAThread]
         static void Main(string[] args)
         {
-            bool sert = false;
+            bool kurmadan = false;
             foreach (string a in args)
             {
                 if (a.StartsWith("--deneme-koken=") && a.Substring(15).StartsWith("http://127.0.0.1:"))
                 {
-                    izinli.Add(a.Substring(15)); sert = true;
+                    izinli.Add(a.Substring(15)); kurmadan = true;
                 }
                 else if (a.StartsWith("--deneme-sertifika=")) denemeSertifika = a.Substring(19).ToUpperInvariant();
                 else if (a.StartsWith("--port=")) PORT = int.Parse(a.Substring(7));
-                else if (a == "--kurma") sert = true;
+                else if (a == "--kurma") kurmadan = true;
                 else if (a == "--kaldir") { Kaldir(true); return; }
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Unless --kurma or a test origin is given, a copy running from anywhere but the
             // install folder installs itself and exits, so the bridge always runs from EXE.
-            if (!sert && !string.Equals(Path.GetFullPath(Application.ExecutablePath), EXE, StringComparison.OrdinalIgnoreCase))
+            if (!kurmadan && !string.Equals(Path.GetFullPath(Application.ExecutablePath), EXE, StringComparison.OrdinalIgnoreCase))
             {
                 Kur(); return; // kur; kurulan kopya çalışır
             }
@@ -71,7 +71,7 @@ namespace GalnoVo.Kopru
                 ui.CreateControl();
                 // Reading Handle forces the window handle to exist on this thread, so later Invoke
                 // calls from pool threads marshal here.
-                IntPtr _0 = ui.Handle; // UI iş parçacığının kapısı STA'da kurulsun
+                _ = ui.Handle; // UI iş parçacığının kapısı STA'da kurulsun
                 var dinleyici = new TcpListener(IPAddress.Loopback, PORT);
                 try { dinleyici.Start(); }
                 catch (SocketException)
