@@ -265,7 +265,7 @@ namespace GalnoVo.Kopru
                         // pin-pad olmayan okuyucularda PIN'i köprünün kendi ekranı sorar
                         if (denemeSertifika != null && izinli.IndexOf(koken) >= 3)
                             pin = Environment.GetEnvironmentVariable("GALNOVO_DENEME_PIN");
-                        else { var u = uyari; pin = Arayuzde(() => Pencereler.Pin(aday, u)); }
+                        else pin = Arayuzde(() => Pencereler.Pin(aday, uyari));
                         if (pin == null) throw new KopruHatasi("iptal", "İmza iptal edildi");
                     }
                     try
@@ -275,10 +275,10 @@ namespace GalnoVo.Kopru
                         using (var p = new Pkcs11(aday.Token.Modul))
                             imzali = PdfImza.Imzala(pdf, aday.Ad, neden, v =>
                             {
-                                byte[] oznId = Cms.Oznitelikler(aday.Sertifika, v);
-                                bool kez;
-                                byte[] sig = p.Imzala(aday.Token, pin, oznId, out kez);
-                                return Cms.SignedDataKur(aday.Sertifika, Cms.Zincir(aday.Sertifika), oznId, sig, kez);
+                                byte[] oznitelikSet = Cms.Oznitelikler(aday.Sertifika, v);
+                                bool ec;
+                                byte[] sig = p.Imzala(aday.Token, pin, oznitelikSet, out ec);
+                                return Cms.SignedDataKur(aday.Sertifika, Cms.Zincir(aday.Sertifika), oznitelikSet, sig, ec);
                             });
                         break;
                     }
