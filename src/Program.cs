@@ -330,7 +330,7 @@ namespace GalnoVo.Kopru
                 // the connection and lose the reply.
                 c.Client.Shutdown(SocketShutdown.Send);
                 c.ReceiveTimeout = 1500;
-                NetworkStream a = c.GetStream();
+                NetworkStream ag = c.GetStream();
                 byte[] t = new byte[64 * 1024];
                 long toplam = 0;
                 // The drain stops after 41 MB, one more than the largest body Isle accepts, so an
@@ -338,7 +338,7 @@ namespace GalnoVo.Kopru
                 // socket forever.
                 while (toplam < 41L * 1024 * 1024)
                 {
-                    int d = a.Read(t, 0, t.Length);
+                    int d = ag.Read(t, 0, t.Length);
                     if (d <= 0) break;
                     toplam += d;
                 }
@@ -369,16 +369,16 @@ namespace GalnoVo.Kopru
                 if (ms.Length > 16 * 1024) return;
             }
             if (bayt < 0) return;
-            string[] cizgiler = Encoding.ASCII.GetString(ms.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
-            string[] ilk = cizgiler[0].Split(' ');
+            string[] satirlar = Encoding.ASCII.GetString(ms.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
+            string[] ilk = satirlar[0].Split(' ');
             if (ilk.Length < 2) return;
             string yontem = ilk[0];
             string yol = ilk[1];
             var basliklar = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            for (int i = 1; i < cizgiler.Length; i++)
+            for (int i = 1; i < satirlar.Length; i++)
             {
-                int k = cizgiler[i].IndexOf(':');
-                if (k > 0) basliklar[cizgiler[i].Substring(0, k).Trim()] = cizgiler[i].Substring(k + 1).Trim();
+                int k = satirlar[i].IndexOf(':');
+                if (k > 0) basliklar[satirlar[i].Substring(0, k).Trim()] = satirlar[i].Substring(k + 1).Trim();
             }
             string koken;
             basliklar.TryGetValue("Origin", out koken);
@@ -403,11 +403,11 @@ namespace GalnoVo.Kopru
             // unparsable, zero or larger value gets 413 before any body byte is read.
             if (!basliklar.TryGetValue("Content-Length", out cs) || !long.TryParse(cs, out uzun) || uzun <= 0 || uzun > 40L * 1024 * 1024)
             { Yanit(ag, 413, koken, false, Hata("Dosya çok büyük")); return; }
-            var gp = new byte[uzun];
+            var govdeBaytlari = new byte[uzun];
             int okunan = 0;
             while (okunan < uzun)
             {
-                int n = ag.Read(gp, okunan, (int)(uzun - okunan));
+                int n = ag.Read(govdeBaytlari, okunan, (int)(uzun - okunan));
                 if (n <= 0) return;
                 okunan += n;
             }
@@ -417,7 +417,7 @@ namespace GalnoVo.Kopru
             try
             {
                 var js = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-                var girdi = js.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(gp));
+                var girdi = js.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(govdeBaytlari));
                 object pb, b;
                 girdi.TryGetValue("pdf", out pb);
                 girdi.TryGetValue("belge", out b);
@@ -440,7 +440,7 @@ namespace GalnoVo.Kopru
 
         static void Yanit(Stream ag, int durum, string koken, bool onUcus, Dictionary<string, object> govde)
         {
-            byte[] gp = govde == null ? new byte[0]
+            byte[] govdeBaytlari = govde == null ? new byte[0]
                 : Encoding.UTF8.GetBytes(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(govde));
             var baslik = new StringBuilder();
             // Every status other than 200 and 204 gets the reason phrase "Hata"; the JSON body
@@ -457,10 +457,10 @@ namespace GalnoVo.Kopru
                 if (onUcus) baslik.Append("Access-Control-Allow-Methods: GET, POST\r\nAccess-Control-Allow-Headers: content-type\r\n" +
                     "Access-Control-Allow-Private-Network: true\r\nAccess-Control-Max-Age: 600\r\n");
             }
-            baslik.Append("Content-Length: ").Append(gp.Length).Append("\r\n\r\n");
+            baslik.Append("Content-Length: ").Append(govdeBaytlari.Length).Append("\r\n\r\n");
             byte[] b = Encoding.ASCII.GetBytes(baslik.ToString());
             ag.Write(b, 0, b.Length);
-            ag.Write(gp, 0, gp.Length);
+            ag.Write(govdeBaytlari, 0, govdeBaytlari.Length);
             ag.Flush();
         }
     }
