@@ -364,16 +364,16 @@ namespace GalnoVo.Kopru
                     // When the token has no SHA256-RSA mechanism, the SHA-256 DigestInfo is built
                     // by hand: a 19-byte prefix plus the 32-byte hash, 51 bytes in total, which
                     // plain PKCS#1 v1.5 then pads.
-                    byte[] di = new byte[onek.Length + 32];
+                    byte[] di = new byte[onek.Length + hash.Length];
                     Buffer.BlockCopy(onek, 0, di, 0, onek.Length);
-                    Buffer.BlockCopy(hash, 0, di, onek.Length, 32);
+                    Buffer.BlockCopy(hash, 0, di, onek.Length, hash.Length);
                     return Imza(oturum, anahtarlar[0], CKM_RSA_PKCS, di);
                 }
             }
             finally { try { cLogout(oturum); } catch { } cClose(oturum); }
         }
 
-        private byte[] Imza(uint o, uint anahtar, uint mekanizma, byte[] veri)
+        private byte[] Imza(uint oturum, uint anahtar, uint mekanizma, byte[] veri)
         {
             // A CK_MECHANISM with no parameters: the type, a null parameter pointer and a length
             // of 0.
@@ -382,7 +382,7 @@ namespace GalnoVo.Kopru
             {
                 Marshal.WriteInt32(mek, (int)mekanizma);
                 Marshal.WriteIntPtr(mek + 4, IntPtr.Zero); Marshal.WriteInt32(mek + 4 + IntPtr.Size, 0);
-                uint r = cSignInit(o, mek, anahtar);
+                uint r = cSignInit(oturum, mek, anahtar);
                 // Both "mechanism" codes map to Kod "mekanizma", which Imzala catches to try the
                 // manual RSA path.
                 if (r == CKR_MECHANISM_INVALID || r == 0x71 /*INVALID_MECHANISM*/)
@@ -392,11 +392,11 @@ namespace GalnoVo.Kopru
                 // The first C_Sign call, with a null output buffer, only returns the signature
                 // length; the second call produces the signature. The result is trimmed if the
                 // driver reports fewer bytes than it first announced.
-                Denetle(cSign(o, veri, (uint)veri.Length, null, ref n), "İmza");
-                byte[] io = new byte[n];
-                Denetle(cSign(o, veri, (uint)veri.Length, io, ref n), "İmza");
-                if (n != io.Length) { byte[] k = new byte[n]; Buffer.BlockCopy(io, 0, k, 0, (int)n); io = k; }
-                return io;
+                Denetle(cSign(oturum, veri, (uint)veri.Length, null, ref n), "İmza");
+                byte[] imza = new byte[n];
+                Denetle(cSign(oturum, veri, (uint)veri.Length, imza, ref n), "İmza");
+                if (n != imza.Length) { byte[] k = new byte[n]; Buffer.BlockCopy(imza, 0, k, 0, (int)n); imza = k; }
+                return imza;
             }
             finally { Marshal.FreeHGlobal(mek); }
         }
