@@ -385,7 +385,7 @@ namespace GalnoVo.Kopru
                 uint r = cSignInit(oturum, mek, anahtar);
                 // Both "mechanism" codes map to Kod "mekanizma", which Imzala catches to try the
                 // manual RSA path.
-                if (r == CKR_MECHANISM_INVALID || r == 0x71 /*INVALID_MECHANISM*/)
+                if (r == CKR_MECHANISM_INVALID || r == 0x71 /*CKR_MECHANISM_PARAM_INVALID*/)
                     throw new KopruHatasi("mekanizma", "Mekanizma desteklenmiyor");
                 Denetle(r, "İmza başlatma");
                 uint n = 0;
