@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -62,7 +63,7 @@ namespace GalnoVo.Kopru
             // For example, /Size 12 gives signature 12, widget 13 and new /Size 14.
             int sigNo = boyut, widgetNo = boyut + 1, yeniBoyut = boyut + 2;
             // Sorted so that rewritten and new objects are written in ascending number order.
-            var degistirilen = new System.Collections.Generic.SortedDictionary<int, string>();
+            var degistirilen = new SortedDictionary<int, string>();
             // Sayfanın Annots dizisine widget eklenir.
             var annotsDizi = Regex.Match(sayfaS, @"/Annots\s*\[");
             var annotsRef = Regex.Match(sayfaS, @"/Annots\s+(\d+)\s+\d+\s+R");
@@ -97,8 +98,8 @@ namespace GalnoVo.Kopru
             var sb = new StringBuilder();
             // Ensures the first appended object starts on its own line.
             if (!k.EndsWith("\n")) sb.Append('\n');
-            var kaydirmalar = new System.Collections.Generic.Dictionary<int, long>();
-            var kusaklar = new System.Collections.Generic.Dictionary<int, int>();
+            var kaydirmalar = new Dictionary<int, long>();
+            var kusaklar = new Dictionary<int, int>();
             foreach (var nesne in degistirilen) // artan sırayla → tabloda yan yana parçalar.
             {
                 // Offsets are taken before each object is appended, counted from the start of the
@@ -112,7 +113,7 @@ namespace GalnoVo.Kopru
             long xrefBas = pdf.Length + L.GetByteCount(sb.ToString());
             sb.Append("xref\n");
             // Yalnız yeni nesneleri olan parçalar (her biri kendi tablo başlığıyla):
-            var kimlikler = new System.Collections.Generic.List<int>(kaydirmalar.Keys);
+            var kimlikler = new List<int>(kaydirmalar.Keys);
             kimlikler.Sort();
             for (int a = 0; a < kimlikler.Count;)
             {
