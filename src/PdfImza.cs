@@ -151,16 +151,16 @@ namespace GalnoVo.Kopru
 
             // The signed data is the whole file except the hex string with its brackets, matching
             // ByteRange.
-            byte[] imzaVerisi = new byte[(int)a2 + (int)b2];
-            Buffer.BlockCopy(son, 0, imzaVerisi, 0, (int)a2);
-            Buffer.BlockCopy(son, (int)b1, imzaVerisi, (int)a2, (int)b2);
+            byte[] imzaVerisi = new byte[a2 + (int)b2];
+            Buffer.BlockCopy(son, 0, imzaVerisi, 0, a2);
+            Buffer.BlockCopy(son, (int)b1, imzaVerisi, a2, (int)b2);
             var cmsVeri = cms(imzaVerisi);
             string hex = BitConverter.ToString(cmsVeri).Replace("-", "");
             if (hex.Length > YER) throw new KopruHatasi("İmza verisi ayrılan yere sığmadı");
             var hexB = L.GetBytes(hex);
             // Written after '<'; if shorter than YER, the trailing zeros of the placeholder remain
             // as padding.
-            Buffer.BlockCopy(hexB, 0, son, (int)a2 + 1, hexB.Length);
+            Buffer.BlockCopy(hexB, 0, son, a2 + 1, hexB.Length);
             return son;
         }
 
