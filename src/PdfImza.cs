@@ -72,11 +72,11 @@ namespace GalnoVo.Kopru
             else if (annotsRef.Success)
             {
                 int an = int.Parse(annotsRef.Groups[1].Value);
-                string annovde = NesneGovdesi(k, an).Trim();
-                if (!annovde.StartsWith("[")) throw new KopruHatasi("PDF'in /Annots dizisi okunamadı");
+                string annotsGovde = NesneGovdesi(k, an).Trim();
+                if (!annotsGovde.StartsWith("[")) throw new KopruHatasi("PDF'in /Annots dizisi okunamadı");
                 // An indirect Annots array is rewritten as its own object, with the widget placed
                 // first.
-                degistirilen[an] = "[" + widgetNo + " 0 R " + annovde.Substring(1);
+                degistirilen[an] = "[" + widgetNo + " 0 R " + annotsGovde.Substring(1);
             }
             else sayfaS = SonaEkle(sayfaS, "/Annots [" + widgetNo + " 0 R]");
             degistirilen[sayfa] = sayfaS;
@@ -84,14 +84,14 @@ namespace GalnoVo.Kopru
             degistirilen[root] = SonaEkle(katal, "/AcroForm << /Fields [" + widgetNo + " 0 R] /SigFlags 3 >>");
             string zaman = DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             var os = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
-            string dk = os < TimeSpan.Zero ? "-" : "+";
+            string isaret = os < TimeSpan.Zero ? "-" : "+";
             // PDF date offset form, e.g. UTC+3 gives +03'00'.
-            string saat = dk + Math.Abs(os.Hours).ToString("00") + "'" + Math.Abs(os.Minutes).ToString("00") + "'";
+            string saatDilimi = isaret + Math.Abs(os.Hours).ToString("00") + "'" + Math.Abs(os.Minutes).ToString("00") + "'";
             // ByteRange is written with ten-digit zero placeholders so the final numbers can be
             // patched in later without moving any byte.
             degistirilen[sigNo] = "<< /Type /Sig /Filter /Adobe.PPKLite /SubFilter /ETSI.CAdES.detached " +
                 "/ByteRange [0 0000000000 0000000000 0000000000] /Contents <" + new string('0', YER) +
-                "> /M (D:" + zaman + saat + ") /Name " + PdfMetin(ad) + " /Reason " + PdfMetin(neden) + " >>";
+                "> /M (D:" + zaman + saatDilimi + ") /Name " + PdfMetin(ad) + " /Reason " + PdfMetin(neden) + " >>";
             degistirilen[widgetNo] = "<< /Type /Annot /Subtype /Widget /FT /Sig /Rect [0 0 0 0] " +
                 "/F 132 /T (GalnoVoImza" + sigNo + ") /V " + sigNo + " 0 R /P " + sayfa + " " + Kusak(k, sayfa) + " R >>";
 
