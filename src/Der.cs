@@ -190,7 +190,7 @@ namespace GalnoVo.Kopru
         {
             foreach (var e in c.Extensions)
                 if (e.Oid.Value == "1.3.6.1.5.5.7.1.3")
-                    return System.BitConverter.ToString(e.RawData).Contains("04-00-8E-46-01-01");
+                    return BitConverter.ToString(e.RawData).Contains("04-00-8E-46-01-01");
             return false;
         }
     }
